@@ -40,6 +40,7 @@ namespace qr_code.Tests
         [InlineData("utf-8", "Привет, мир — €𝄞", "Привет, мир — €𝄞")]
         [InlineData("utf-8 BOM", "Привет, мир", "Привет, мир")]
         [InlineData("windows-1251", "Привет, мир", "Привет, мир")]
+        [InlineData("windows-1251", "Hello, я", "Hello, я")]
         [InlineData("utf-8", "", "Файл пуст")]
         [InlineData(null, null, "Текст не задан")]
         public void EncodesFileTextIntoPng(string encoding, string text, string expected)

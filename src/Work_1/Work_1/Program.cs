@@ -26,7 +26,7 @@ namespace qr_code
                     return "";
             }
             //если есть байты больше 127, то это не ASCII
-            for (int i = 0; i < bytes.Length - 1; i++)
+            for (int i = 0; i < bytes.Length; i++)
             {
                 if (bytes[i] > 0B_0111_1111)
                 {
