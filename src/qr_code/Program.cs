@@ -75,20 +75,20 @@ namespace qr_code
             {
                 for (int i = 0; i < args.Length; i++)
                 {
-                    if (args[i].ToString() == "-i")
+                    if (args[i] == "-i")
                     {
-                        In_Txt = args[i + 1].ToString();
+                        In_Txt = args[i + 1];
                     }
-                    if (args[i].ToString() == "-o")
+                    if (args[i] == "-o")
                     {
-                        Out_Png = args[i + 1].ToString();
+                        Out_Png = args[i + 1];
                         Out_Png = Path.ChangeExtension(Out_Png, ".png");
                     }
-                    if (args[i].ToString() == "-c")
+                    if (args[i] == "-c")
                     {
                         CopyImage = true;
                     }
-                    if (args[i].ToString() == "-h")
+                    if (args[i] == "-h")
                     {
                         Help = true;
                     }
