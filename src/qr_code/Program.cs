@@ -131,10 +131,10 @@ namespace qr_code
                     Text = "Файл пуст";
                 }
 
-                Dictionary<EncodeHintType, object> hints = new Dictionary<EncodeHintType, object>();
+                Dictionary<EncodeHintType, object> hints = new Dictionary<EncodeHintType, object>
                 {
-                    hints.Add(EncodeHintType.CHARACTER_SET, "utf-8");
-                }
+                    { EncodeHintType.CHARACTER_SET, "utf-8" }
+                };
 
                 var qrValue = writerQR.encode(Text, BarcodeFormat.QR_CODE, 300, 300, hints);
                 var barcodeWriter = new BarcodeWriter();
